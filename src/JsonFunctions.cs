@@ -155,8 +155,8 @@ namespace JsonFunctions
         }
 
         /// <summary>
-        /// Never throws: invalid JSON, a non-object root or a failed cast all end with whatever
-        /// table was built so far, possibly with no columns.
+        /// Invalid JSON or a literal null gives a table with no columns; a non-object root or
+        /// element, or a value that a string column cannot hold, throws to the caller.
         /// </summary>
         public static DataTable JsonToDataTable(string input)
         {
@@ -195,6 +195,7 @@ namespace JsonFunctions
             }
             catch (Exception e)
             {
+                throw;
             }
             return dtJson;
         }
@@ -211,7 +212,7 @@ namespace JsonFunctions
                     foreach (string szKey in DicObj.Keys)
                     {
                         // Each element of the array must be a JSON object; any other element makes
-                        // the cast throw, and the catch below drops that row and all later ones.
+                        // the cast throw to the caller.
                         if (DicObj[szKey] != null && DicObj[szKey].GetType().IsArray) //此表示子Json数据类型
                         {
                             object[] row = (object[])DicObj[szKey];
@@ -256,6 +257,7 @@ namespace JsonFunctions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -304,6 +306,7 @@ namespace JsonFunctions
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 

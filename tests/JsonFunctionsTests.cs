@@ -140,17 +140,16 @@ namespace JsonFunctions.Tests
         }
 
         [Fact]
-        public void JsonToDataTableDropsRowsFromNonObjectElementOn()
+        public void JsonToDataTableThrowsForNonObjectElementOrRoot()
         {
-            DataTable table = JF.JsonToDataTable("{\"rows\":[{\"a\":\"1\"},{\"a\":\"2\"}],\"more\":[{\"a\":\"3\"},5,{\"a\":\"4\"}]}");
-
-            Assert.Equal(new[] { "1", "2", "3" }, ValuesOf(table, "a"));
+            Assert.Throws<InvalidCastException>(() => JF.JsonToDataTable("{\"rows\":[{\"a\":\"1\"},{\"a\":\"2\"}],\"more\":[{\"a\":\"3\"},5,{\"a\":\"4\"}]}"));
+            Assert.Throws<InvalidCastException>(() => JF.JsonToDataTable("42"));
         }
 
         [Fact]
-        public void JsonToDataTableGivesNoColumnsForInvalidOrNonObjectText()
+        public void JsonToDataTableGivesNoColumnsForInvalidTextOrNull()
         {
-            foreach (string input in new[] { "{not json", "null", "42" })
+            foreach (string input in new[] { "{not json", "null" })
             {
                 DataTable table = JF.JsonToDataTable(input);
                 Assert.Empty(table.Columns);
@@ -164,14 +163,6 @@ namespace JsonFunctions.Tests
             foreach (DataColumn column in table.Columns)
                 names.Add(column.ColumnName);
             return names.ToArray();
-        }
-
-        private static string[] ValuesOf(DataTable table, string column)
-        {
-            List<string> values = new List<string>();
-            foreach (DataRow row in table.Rows)
-                values.Add((string)row[column]);
-            return values.ToArray();
         }
     }
 }
