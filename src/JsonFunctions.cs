@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Web.Script.Serialization;
 using System.Data.SqlClient;
-using System.Data;
 
 
 namespace JsonFunctions
