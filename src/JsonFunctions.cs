@@ -192,7 +192,7 @@ namespace JsonFunctions
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -254,7 +254,7 @@ namespace JsonFunctions
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -303,7 +303,7 @@ namespace JsonFunctions
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
@@ -325,7 +325,7 @@ namespace JsonFunctions
                     bRet = true;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             return bRet;
