@@ -230,11 +230,7 @@ namespace JsonFunctions
                                             // A nested object is stored as its JSON text, since
                                             // every column is typed as string.
                                             if (lineRow[key].GetType().Name == "Dictionary`2")
-                                            {
-                                                Dictionary<string, Object> RowItems = (Dictionary<string, Object>)lineRow[key];
-                                                dr[key] = new JavaScriptSerializer().Serialize(RowItems);
-                                                RowItems = null;
-                                            }
+                                                dr[key] = new JavaScriptSerializer().Serialize(lineRow[key]);
                                             else
                                                 dr[key] = lineRow[key];
                                         }
