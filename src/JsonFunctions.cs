@@ -214,11 +214,11 @@ namespace JsonFunctions
                         // the cast throw to the caller.
                         if (DicObj[szKey] != null && DicObj[szKey].GetType().IsArray) //此表示子Json数据类型
                         {
-                            object[] row = (object[])DicObj[szKey];
-                            for (int i = 0; i < row.Length; i++)
+                            object[] rows = (object[])DicObj[szKey];
+                            for (int i = 0; i < rows.Length; i++)
                             {
                                 DataRow dr = dtJson.NewRow();
-                                Dictionary<string, Object> lineRow = (Dictionary<string, Object>)row[i];
+                                Dictionary<string, Object> lineRow = (Dictionary<string, Object>)rows[i];
                                 foreach (string key in lineRow.Keys)
                                 {
                                     if (lineRow[key] != null)
@@ -245,7 +245,7 @@ namespace JsonFunctions
                                 // midway never leaves a partial row.
                                 dtJson.Rows.Add(dr);
                             }
-                            row = null;
+                            rows = null;
                         }
                     }
                 }
@@ -270,10 +270,10 @@ namespace JsonFunctions
                     {
                         if (DicObj[szKey] != null && DicObj[szKey].GetType().IsArray) //此表示子Json数据类型
                         {
-                            object[] row = (object[])DicObj[szKey];
-                            foreach (object MainItem in row)
+                            object[] rows = (object[])DicObj[szKey];
+                            foreach (object item in rows)
                             {
-                                Dictionary<string, Object> lineRow = (Dictionary<string, Object>)MainItem;
+                                Dictionary<string, Object> lineRow = (Dictionary<string, Object>)item;
                                 foreach (string key in lineRow.Keys)
                                 {
                                     // Contains is case-insensitive, so keys differing only in case
@@ -286,7 +286,7 @@ namespace JsonFunctions
                                 }
                                 lineRow = null;
                             }
-                            row = null;
+                            rows = null;
                         }
                         else
                         {
